@@ -1,0 +1,4 @@
+namespace MIROTOR.Library.AutoUpdates
+{
+	public delegate void AutoUpdateEventHandler(object sender, AutoUpdateEventArgs e);
+}
