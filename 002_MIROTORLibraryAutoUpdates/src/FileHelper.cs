@@ -48,6 +48,9 @@ namespace MIROTOR.Library.AutoUpdates
 			// remove read only
 			if ( file.Exists ) file.Attributes &= ~FileAttributes.ReadOnly;
 
+			// write a new file rather than rewrite the old one: a running program's image must not change under it
+			if ( file.Exists ) file.Delete();
+
 			BinaryWriter bw = new BinaryWriter(file.Create());
 			bw.Write(rawFile);
 			bw.Flush();

@@ -758,7 +758,7 @@ namespace MIROTOR.Library.AutoUpdates
 										FileHelper.WriteFile(fi, rawFile);
 
 										// if they are updating the config file, kill the process if we are updating the running app
-										if ( _app != null && instruction.File.FileExtension == ".config" && string.Compare(_app + ".config", fi.Name, true)==0 )
+										if ( _app != null && instruction.File.FileExtension == ".config" && string.Compare(Path.GetFileName(_app) + ".config", fi.Name, true)==0 )
 											WriteToRunOnExit("echo 'restart do to config file change'");
 
 									}

@@ -7,7 +7,8 @@ namespace MIROTOR.Library.Cryptography
 	public enum SymmetricCrypters
 	{
 		None = 0,
-		Rijndael
+		Rijndael,
+		RC2
 	}
 
 	public abstract class SymmetricCrypter : CrypterBase
@@ -77,6 +78,8 @@ namespace MIROTOR.Library.Cryptography
 			{
 				case SymmetricCrypters.Rijndael:
 					return new RijndaelSymmetricCrypter(Key, IV);
+				case SymmetricCrypters.RC2:
+					return new RC2SymmetricCrypter(Key, IV);
 			}
 
 			return null;
@@ -88,6 +91,8 @@ namespace MIROTOR.Library.Cryptography
 			{
 				case SymmetricCrypters.Rijndael:
 					return new RijndaelSymmetricCrypter(Key, IV);
+				case SymmetricCrypters.RC2:
+					return new RC2SymmetricCrypter(Key, IV);
 			}
 
 			return null;

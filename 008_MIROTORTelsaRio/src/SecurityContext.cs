@@ -197,7 +197,7 @@ namespace MIROTOR.TelsaRio
 			{
 				lock ( scrypt )
 				{
-					scrypt.Decrypt(encryptedData, ref plainText);
+					scrypt.Decrypt(encryptedData, out plainText);
 				}
 				preparedData = plainText.Split('|');
 				this.prepared = true;
@@ -318,7 +318,7 @@ namespace MIROTOR.TelsaRio
 						plainText = String.Join("|", preparedData);
 						lock ( scrypt )
 						{
-							scrypt.Encrypt(plainText, ref encryptedData);
+							scrypt.Encrypt(plainText, out encryptedData);
 						}
 					}
 					return encryptedData;

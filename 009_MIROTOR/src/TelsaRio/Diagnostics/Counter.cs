@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using MIROTOR.Library.Serialization;
-using MIROTOR.TelsaRio.Core;
 
 namespace MIROTOR.TelsaRio.Diagnostics{
 	/// <summary>

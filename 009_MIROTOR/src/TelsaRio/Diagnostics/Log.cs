@@ -10,7 +10,6 @@ using System.Web.Services.Protocols;
 using MIROTOR.Library.Serialization;
 using MIROTOR.Library.IO;
 using MIROTOR.TelsaRio;
-using MIROTOR.TelsaRio.Core;
 
 namespace MIROTOR.TelsaRio.Diagnostics
 {
