@@ -251,14 +251,14 @@ namespace AutoUpdater
 									Message(string.Empty);
 									break;
 								case "start":
-									string program = lines[i].Substring(6);
+									string program = lines[i].Substring(6).Trim('"');
 									Message("Starting Process {0}", program);
 									Process process = Process.Start(program);
 									break;
 								default:
 									// Run the program and wait for it to finish
 									Message(lines[i]);
-									Process p = Process.Start(lines[i]);
+									Process p = Process.Start(lines[i].Trim('"'));
 									p.WaitForExit();
 									break;
 							}
@@ -290,6 +290,11 @@ namespace AutoUpdater
 		private void Message(string format, params object[] args)
 		{
 			Message(string.Format(format, args));
+		}
+
+		private void Message(string message)
+		{
+			this.labelMessage.Text = message;
 		}
 
 		private string[] ReadLines()
