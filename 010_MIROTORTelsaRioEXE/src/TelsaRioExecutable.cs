@@ -11,11 +11,8 @@ using System.Runtime.Remoting.Channels;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using Belikov.GenuineChannels;
-using Belikov.GenuineChannels.Connection;
-using Belikov.GenuineChannels.Connection.UrlAttributes;
 using Belikov.GenuineChannels.DotNetRemotingLayer;
 using Belikov.GenuineChannels.Logbook;
-using Belikov.GenuineChannels.Receiving;
 using Belikov.GenuineChannels.Security;
 using Belikov.GenuineChannels.TransportContext;
 using MIROTOR.TelsaRio.EXE.Win32;
@@ -23,6 +20,8 @@ using MIROTOR.Library.AutoUpdates;
 
 namespace MIROTOR.TelsaRio.EXE
 {
+	using Process = System.Diagnostics.Process;
+
 	/// <summary>
 	/// Provides the program execution entry point of the application
 	/// </summary>
@@ -155,7 +154,7 @@ namespace MIROTOR.TelsaRio.EXE
 						{
 							try
 							{
-								FileInfo fileInfo = new FileInfo(Args[0]);
+								FileInfo fileInfo = new FileInfo(Args[i]);
 								if (fileInfo.Exists && fileInfo.Extension != null)
 								{
 									string fileExt = fileInfo.Extension.ToLower();
@@ -164,7 +163,7 @@ namespace MIROTOR.TelsaRio.EXE
 									if (fileExt == ".ics" || fileExt == ".eml" || fileExt == ".vcf")
 									{
 										addCmd = @"open";
-										addCmdArgs = new string[] {Args[0]};
+										addCmdArgs = new string[] {Args[i]};
 										break;
 									}
 								}
@@ -537,14 +536,14 @@ namespace MIROTOR.TelsaRio.EXE
 						AutoUpdateResult updResult = UpdateClient(authToken, autoUpdateUrls, runFullInstall, adminForce);
 						switch(updResult)
 						{
-							case AutoUpdateResult.Reboot:
+							case AutoUpdateResult.RequiresExit:
 								// The installer is started in the finally block after this return.
-								// Its path and the log path are quoted because BaseDirectory may
-								// contain spaces.
-								installCmd = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateInstaller.exe"));
+								// The log path is quoted because BaseDirectory may contain spaces;
+								// the installer's path is the file name and is given as it is.
+								installCmd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateInstaller.exe");
 								installErrorLogPath = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "~AutoUpdateInstaller.bat"));
 								return;
-							case AutoUpdateResult.Error:
+							case AutoUpdateResult.Failed:
 								// On a first install an update error is fatal. On later starts the
 								// user may choose to continue with the files already present.
 								if (!isFirstRun)
@@ -560,7 +559,7 @@ namespace MIROTOR.TelsaRio.EXE
 									return;
 								}
 								break;
-							case AutoUpdateResult.Abort:
+							case AutoUpdateResult.Canceled:
 								// Abort Now
 								return;
 						}
@@ -595,8 +594,9 @@ namespace MIROTOR.TelsaRio.EXE
 					}
 					
 					// Application.Run needs the STA apartment that the STAThread attribute on Main
-					// already sets.
-					Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
+					// already sets. Mono refuses to set it again on a running thread.
+					if (Thread.CurrentThread.ApartmentState != System.Threading.ApartmentState.STA)
+						Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
 					Application.Run(mrs);
 				}
 			}
@@ -694,12 +694,12 @@ namespace MIROTOR.TelsaRio.EXE
 						if (!bConnected)
 						{
 							DialogResult yn = MessageBox.Show(null, "Unable to connect to the Auto Update server. Please check your internet connection and firewall settings.   Do you want to try again?", "Auto Updates", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-							// Choosing No skips the update and reports Okay, so startup continues.
-							// Choosing Cancel returns Abort, and Main ends.
+							// Choosing No skips the update and reports Completed, so startup continues.
+							// Choosing Cancel returns Canceled, and Main ends.
 							if (yn == DialogResult.No)
-								return AutoUpdateResult.Okay;
+								return AutoUpdateResult.Completed;
 							if (yn == DialogResult.Cancel)
-								return AutoUpdateResult.Abort;
+								return AutoUpdateResult.Canceled;
 						}
 					}
 					// Store URL and Token
@@ -751,7 +751,7 @@ namespace MIROTOR.TelsaRio.EXE
 				catch (Exception exAuto)
 				{
 					Trace.WriteLine("UpdateClient Error! " + exAuto.Message);
-					return AutoUpdateResult.Error;
+					return AutoUpdateResult.Failed;
 				}
 				finally
 				{
