@@ -29,12 +29,12 @@ namespace TelsaRioServer
 
 		public int RecordLogEntry(ref SecurityContext ctxt, LogEntry logEntry)
 		{
-			return Record("log {0} {1} user {2} [{3}] {4}", (LogEntryType) logEntry.LogEntryType, logEntry.UserId, logEntry.LogEntryHeading, logEntry.LogEntryText);
+			return Record("log {0} user {1} [{2}] {3}", (LogEntryType) logEntry.LogEntryType, logEntry.UserId, logEntry.LogEntryHeading, logEntry.LogEntryText);
 		}
 
 		public int RecordCounterEntry(ref SecurityContext ctxt, CounterEntry counterEntry)
 		{
-			return Record("counter {0} {1} {2} = {3} {4}", counterEntry.Counter, counterEntry.Instance, counterEntry.CounterEntryValue, (CounterEntryUnit) counterEntry.CounterEntryUnit);
+			return Record("counter {0} {1} = {2} {3}", counterEntry.Counter, counterEntry.Instance, counterEntry.CounterEntryValue, (CounterEntryUnit) counterEntry.CounterEntryUnit);
 		}
 
 		public LogEntryType GetLoggingFlags(ref SecurityContext ctxt)

@@ -66,10 +66,11 @@ public class Log
             Process.Path, 
             string.Format(
                 "~{0}.log.queue", 
-                Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)));
+                Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).ToLower());
 
-        // The path is lower-cased, so paths that differ only in case open the same queue file.
-        _logEntryQueue = new PersistentQueue(logFilePath.ToLower());
+        // The file name is lower-cased, so names that differ only in case open the same queue file;
+        // the folder stays as it is, for file systems that tell case apart.
+        _logEntryQueue = new PersistentQueue(logFilePath);
         _logEntryQueue.PageSize = -1;
         Open();
     }
