@@ -39,7 +39,7 @@ namespace TelsaRio.Tests
 			{
 				Assert.Equal(context.InstanceId, context.TrackingId);
 				Assert.Equal(0, context.Depth);
-				Assert.Equal("TelsaRioTests", context.OriginatingProcessName);
+				Assert.Equal(MIROTOR.TelsaRio.Process.ApplicationName, context.OriginatingProcessName);
 				Assert.True(SecurityContext.IsGuest(context.SecurityContext));
 				Assert.Same(context.SecurityContext, context[typeof(SecurityContext)]);
 				Assert.Same(context, context[typeof(Context)]);

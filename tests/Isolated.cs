@@ -44,6 +44,9 @@ namespace TelsaRio.Tests
 
 		public static int Main(string[] args)
 		{
+			// Started with nothing to run, as the program of an installer's batch file is.
+			if (args.Length == 0)
+				return 0;
 			MethodInfo method = Type.GetType(args[0]).GetMethod(args[1], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			string[] rest = new string[args.Length - 2];
 			Array.Copy(args, 2, rest, 0, rest.Length);
@@ -67,6 +70,17 @@ namespace TelsaRio.Tests
 			string folder = Path.Combine(Path.GetTempPath(), "telsario-tests", Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			return folder;
+		}
+
+		/// <summary>
+		/// Reads a file that another thread may be appending to.
+		/// </summary>
+		public static string Read(string file)
+		{
+			if (!File.Exists(file))
+				return "";
+			using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return reader.ReadToEnd();
 		}
 	}
 }

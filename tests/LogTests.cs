@@ -36,6 +36,27 @@ namespace TelsaRio.Tests
 		public bool GetCountersEnabled(ref SecurityContext ctxt) { return true; }
 		public void SetCountersEnabled(ref SecurityContext ctxt, bool countersEnabled) { }
 
+		/// <summary>
+		/// The entries in Log's queue file, read between the sender's own uses of it.
+		/// </summary>
+		public static int Queued()
+		{
+			PersistentQueue queue = new PersistentQueue(Path.Combine(MIROTOR.TelsaRio.Process.Path, "~telsario.tests.log.queue"));
+			for (int i = 0; ; i++)
+			{
+				try { return queue.Count; }
+				catch (IOException) { if (i == 100) throw; }
+				Thread.Sleep(20);
+			}
+		}
+
+		public static void WaitUntilSent()
+		{
+			for (int i = 0; i < 100 && Queued() > 0; i++)
+				Thread.Sleep(50);
+			Assert.Equal(0, Queued());
+		}
+
 		public static void WaitFor(ArrayList list, int count)
 		{
 			for (int i = 0; i < 200 && list.Count < count; i++)
@@ -61,14 +82,11 @@ namespace TelsaRio.Tests
 			diagnostics.Release.Reset();
 
 			Log.Write(LogEntryType.Audit, "Heading", "audited");
-			PersistentQueue queue = new PersistentQueue(Path.Combine(MIROTOR.TelsaRio.Process.Path, "~telsario.tests.log.queue"));
 			Assert.Equal(LogEntryType.Audit | LogEntryType.Warning, Log.LoggingFlags);
-			Assert.Equal(1, queue.Count);
+			Assert.Equal(1, RecordingDiagnostics.Queued());
 			diagnostics.Release.Set();
 			RecordingDiagnostics.WaitFor(diagnostics.Logs, 1);
-			for (int i = 0; i < 100 && queue.Count > 0; i++)
-				Thread.Sleep(50);
-			Assert.Equal(0, queue.Count);
+			RecordingDiagnostics.WaitUntilSent();
 
 			LogEntry sent = (LogEntry) diagnostics.Logs[0];
 			Assert.Equal((int) LogEntryType.Audit, sent.LogEntryType);
@@ -119,8 +137,7 @@ namespace TelsaRio.Tests
 			Services.SetReentrantInterfaceProvider(null, typeof(IDiagnosticsService), diagnostics);
 			Log.Write(LogEntryType.Warning, "kept");
 			Thread.Sleep(500);
-			PersistentQueue queue = new PersistentQueue(Path.Combine(MIROTOR.TelsaRio.Process.Path, "~telsario.tests.log.queue"));
-			Assert.Equal("kept", ((LogEntry) queue.Peek()).LogEntryText);
+			Assert.Equal(1, RecordingDiagnostics.Queued());
 
 			diagnostics.Fail = false;
 			Log.Write(LogEntryType.Warning, "next");

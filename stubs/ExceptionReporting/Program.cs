@@ -53,7 +53,7 @@ namespace ExceptionReporting
 				catch (Exception ex)
 				{
 					Console.WriteLine("fault: {0}", ex.Message);
-					response = "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement.Escape(ex.Message) + "</faultstring></soap:Fault>";
+					response = "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement.Escape(ex.Message) + "</faultstring><detail /></soap:Fault>";
 					context.Response.StatusCode = 500;
 				}
 				byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"" + Soap + "\"><soap:Body>" + response + "</soap:Body></soap:Envelope>");
