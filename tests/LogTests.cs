@@ -96,7 +96,7 @@ namespace TelsaRio.Tests
 
 			Log.Write("only traced");
 			Thread.Sleep(500);
-			Assert.Equal(1, diagnostics.Logs.Count);
+			Assert.Single(diagnostics.Logs);
 			Assert.Contains("only traced", traced.ToString());
 			Assert.Contains("audited", traced.ToString());
 		}
@@ -121,7 +121,7 @@ namespace TelsaRio.Tests
 			Counter.CountersEnabled = false;
 			Counter.Write("ignored", 1m, 0);
 			Thread.Sleep(300);
-			Assert.Equal(1, diagnostics.Counters.Count);
+			Assert.Single(diagnostics.Counters);
 		}
 
 		[Fact]

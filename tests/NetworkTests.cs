@@ -67,7 +67,7 @@ namespace TelsaRio.Tests
 			UpdateClient updater = new UpdateClient("client", "wrong token", _server.Url, Client());
 			Assert.False(updater.Connect());
 			Assert.Equal("The installation token is not valid.", updater.LastError.Message);
-			Assert.Null(new UpdateClient("client", "", _server.Url, Client()).ConnectedUrl);
+			Assert.False(new UpdateClient("client", "", _server.Url, Client()).Connect());
 		}
 
 		[Fact]
