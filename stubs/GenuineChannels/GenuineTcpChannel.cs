@@ -75,7 +75,6 @@ namespace Belikov.GenuineChannels.DotNetRemotingLayer
 
 		public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
 		{
-			objectURI = null;
 			string channelUrl = Parse(url, out objectURI);
 			if (channelUrl == null)
 				return null;
