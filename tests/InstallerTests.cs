@@ -65,6 +65,8 @@ namespace TelsaRio.Tests
 			Func<string, string> at = delegate(string name) { return Path.Combine(folder, name); };
 			File.WriteAllText(at("a.txt"), "payload");
 			File.WriteAllText(at("victim.txt"), "");
+			File.WriteAllText(at("old1.tmp"), "");
+			File.WriteAllText(at("old2.tmp"), "");
 			File.WriteAllLines(at("~AutoUpdateInstaller.bat"), new string[] {
 				"copy \"" + at("a.txt") + "\" \"" + at("started.txt") + "\"",
 				"del \"" + at("~AutoUpdateInstaller.bat") + "\"" });
@@ -76,9 +78,11 @@ namespace TelsaRio.Tests
 				"sleep.exe",
 				"copy \"" + at("a.txt") + "\" \"" + at("b.txt") + "\"",
 				"del \"" + at("victim.txt") + "\"",
+				"del \"" + at("*.tmp") + "\"",
 				"echo working",
 				"rem remark",
 				"\"" + typeof(InstallerTests).Assembly.Location + "\"",
+				typeof(InstallerTests).Assembly.Location + " TelsaRio.Tests.InstallerTests Touch " + at("ran.txt"),
 				"start \"" + at("AutoUpdateInstaller.exe") + "\"",
 				"del \"" + at("run.bat") + "\"" });
 
@@ -86,9 +90,17 @@ namespace TelsaRio.Tests
 
 			Assert.Equal("payload", File.ReadAllText(at("b.txt")));
 			Assert.False(File.Exists(at("victim.txt")));
+			Assert.Empty(Directory.GetFiles(folder, "*.tmp"));
+			Assert.True(File.Exists(at("ran.txt")));
 			Assert.False(File.Exists(at("skipped.txt")));
 			Assert.False(File.Exists(at("run.bat")));
 			Installer.WaitFor(delegate { return File.Exists(at("started.txt")) && !File.Exists(at("~AutoUpdateInstaller.bat")); }, "the started installer did not carry out its own batch file");
+		}
+
+		private static void Touch(string[] files)
+		{
+			foreach (string file in files)
+				File.WriteAllText(file, "");
 		}
 
 		[Fact]

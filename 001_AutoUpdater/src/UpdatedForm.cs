@@ -187,12 +187,15 @@ namespace AutoUpdater
 					string[] lines = ReadLines();
 					if (lines == null) return;
 
-					// do the copies and whatnot
-					this.progressBar.Step = 1;
-					this.progressBar.Minimum = 0;
-					this.progressBar.Maximum = lines.Length;
+					// do the copies and whatnot; the controls belong to the form's thread
+					Invoke((MethodInvoker)delegate
+					{
+						this.progressBar.Step = 1;
+						this.progressBar.Minimum = 0;
+						this.progressBar.Maximum = lines.Length;
 
-					this.labelMessage.Text = "Batch file read.";
+						this.labelMessage.Text = "Batch file read.";
+					});
 
 					for (int i = 0; i < lines.Length; i++)
 					{
@@ -242,7 +245,11 @@ namespace AutoUpdater
 											string source = m.Groups["source"].Value;
 
 											Message("Deleting {0}", source);
-											File.Delete(source);
+											// File.Delete takes no wildcards, so a pattern is matched in its folder
+											if (source.IndexOfAny(new char[] { '*', '?' }) < 0)
+												File.Delete(source);
+											else foreach (string file in Directory.GetFiles(Path.GetDirectoryName(source), Path.GetFileName(source)))
+												File.Delete(file);
 										}
 										break;
 									}
@@ -258,14 +265,16 @@ namespace AutoUpdater
 								default:
 									// Run the program and wait for it to finish
 									Message(lines[i]);
-									Process p = Process.Start(lines[i].Trim('"'));
-									p.WaitForExit();
+									// "<program>" args or program args: the program alone is the file name
+									Match run = Regex.Match(lines[i], @"^\s*(""(?<program>[^""]*)""|(?<program>\S+))\s*(?<args>.*)$");
+									Process p = Process.Start(run.Groups["program"].Value, run.Groups["args"].Value);
+									if (p != null) p.WaitForExit();
 									break;
 							}
 						}
 						finally
 						{
-							this.progressBar.PerformStep();
+							Invoke((MethodInvoker)this.progressBar.PerformStep);
 						}				
 					}
 				}
@@ -294,7 +303,7 @@ namespace AutoUpdater
 
 		private void Message(string message)
 		{
-			this.labelMessage.Text = message;
+			Invoke((MethodInvoker)delegate { this.labelMessage.Text = message; });
 		}
 
 		private string[] ReadLines()
