@@ -83,6 +83,11 @@ namespace TelsaRio.Tests
 			AsymmetricCrypter.Create(AsymmetricCrypters.RSA, keys.EncryptKey).Encrypt("for your eyes only", out encrypted);
 			AsymmetricCrypter.Create(AsymmetricCrypters.RSA, keys.DecryptKey).Decrypt(encrypted, out text);
 			Assert.Equal("for your eyes only", text);
+
+			string longText = new string('r', 500);
+			AsymmetricCrypter.Create(AsymmetricCrypters.RSA, keys.EncryptKey).Encrypt(longText, out encrypted);
+			AsymmetricCrypter.Create(AsymmetricCrypters.RSA, keys.DecryptKey).Decrypt(encrypted, out text);
+			Assert.Equal(longText, text);
 			Assert.Throws<CryptographicException>(() => AsymmetricCrypter.Create(AsymmetricCrypters.RSA, keys.EncryptKey).Decrypt(encrypted, out text));
 		}
 	}

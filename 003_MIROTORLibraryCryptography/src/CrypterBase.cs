@@ -72,15 +72,13 @@ namespace MIROTOR.Library.Cryptography
 		{
 			if (!input.Exists) throw new ApplicationException("File '" + input.FullName + "' does not exist!");
 
-			FileStream stInput = input.Open(FileMode.Open, FileAccess.Read);
+			using (FileStream stInput = input.Open(FileMode.Open, FileAccess.Read))
+			using (FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write))
+			{
+				this._Encrypt(stInput, stOutput);
 
-			FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write);
-
-			this._Encrypt(stInput, stOutput);
-
-			stInput.Close();
-			stOutput.Flush();
-			stOutput.Close();
+				stOutput.Flush();
+			}
 		}
 
 		public void Encrypt(object input, out string output)
@@ -130,16 +128,13 @@ namespace MIROTOR.Library.Cryptography
 		{
 			if (!input.Exists) throw new ApplicationException("File '" + input.FullName + "' does not exist!");
 
-			FileStream stInput = input.Open(FileMode.Open, FileAccess.Read);
+			using (FileStream stInput = input.Open(FileMode.Open, FileAccess.Read))
+			using (FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write))
+			{
+				this._Decrypt(stInput, stOutput);
 
-			FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write);
-
-
-			this._Decrypt(stInput, stOutput);
-
-			stInput.Close();
-			stOutput.Flush();
-			stOutput.Close();
+				stOutput.Flush();
+			}
 		}
 
 		public void Decrypt(string input, FileInfo output)
@@ -147,24 +142,23 @@ namespace MIROTOR.Library.Cryptography
 			byte[] data = Converter.Bin64StringToBytes(input);
 			Stream stInput = Converter.BytesToStream(data, false);
 
-			FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write);
+			using (FileStream stOutput = output.Open(FileMode.Create, FileAccess.Write))
+			{
+				this._Decrypt(stInput, stOutput);
 
-			this._Decrypt(stInput, stOutput);
-
-			stOutput.Flush();
-			stOutput.Close();
+				stOutput.Flush();
+			}
 		}
 
 		public void Decrypt(FileInfo input, out string output)
 		{
 			if (!input.Exists) throw new ApplicationException("File '" + input.FullName + "' does not exist!");
 
-			FileStream stInput = input.Open(FileMode.Open, FileAccess.Read);
-
 			Stream stOutput = new MemoryStream();
-			this._Decrypt(stInput, stOutput);
-
-			stInput.Close();
+			using (FileStream stInput = input.Open(FileMode.Open, FileAccess.Read))
+			{
+				this._Decrypt(stInput, stOutput);
+			}
 
 			stOutput.Seek(0, SeekOrigin.Begin);
 			byte[] decrypted = Converter.StreamToBytes(stOutput);

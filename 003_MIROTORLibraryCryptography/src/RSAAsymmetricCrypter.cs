@@ -115,9 +115,18 @@ namespace MIROTOR.Library.Cryptography
 
 			byte[] buffer = Converter.StreamToBytes(input);
 
-			byte[] target = provider.Encrypt(buffer, false);
+			// PKCS#1 v1.5 padding takes 11 bytes of each key-sized block, so longer data is
+			// encrypted block by block.
+			int blockSize = provider.KeySize / 8 - 11;
+			for (int offset = 0; offset < buffer.Length || offset == 0; offset += blockSize)
+			{
+				byte[] block = new byte[Math.Min(blockSize, buffer.Length - offset)];
+				Array.Copy(buffer, offset, block, 0, block.Length);
 
-			output.Write(target, 0, target.Length);
+				byte[] target = provider.Encrypt(block, false);
+
+				output.Write(target, 0, target.Length);
+			}
 		}
 
 		protected override void _Decrypt(Stream input, Stream output)
@@ -127,9 +136,17 @@ namespace MIROTOR.Library.Cryptography
 
 			byte[] buffer = Converter.StreamToBytes(input);
 
-			byte[] target = provider.Decrypt(buffer, false);
+			// Each encrypted block is one key size long.
+			int blockSize = provider.KeySize / 8;
+			for (int offset = 0; offset < buffer.Length || offset == 0; offset += blockSize)
+			{
+				byte[] block = new byte[Math.Min(blockSize, buffer.Length - offset)];
+				Array.Copy(buffer, offset, block, 0, block.Length);
 
-			output.Write(target, 0, target.Length);
+				byte[] target = provider.Decrypt(block, false);
+
+				output.Write(target, 0, target.Length);
+			}
 		}
 
 		#endregion
