@@ -32,6 +32,11 @@ namespace TelsaRio.Tests
 			Assert.Null(reader.Peek());
 			Assert.False(reader.HasNextItem);
 			Assert.Equal(0, reader.Count);
+
+			PersistentQueue large = new PersistentQueue(Path.Combine(Temp.Folder(), "large.queue"));
+			large.Enqueue(new string('x', 40000));
+			Assert.Equal(40, large.PageSize);
+			Assert.Equal(40000, ((string) large.Dequeue()).Length);
 		}
 
 		[Fact]

@@ -43,6 +43,27 @@ namespace TelsaRio.Tests
 			Assert.Equal(2, nexts);
 		}
 
+		/// <summary>
+		/// A stream that hands out at most two bytes a read, as a network stream may.
+		/// </summary>
+		private class Trickle : MemoryStream
+		{
+			public Trickle(byte[] data) : base(data) { }
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return base.Read(buffer, offset, Math.Min(count, 2));
+			}
+		}
+
+		[Fact]
+		public void ShortReadsReturnOnlyTheBytesDelivered()
+		{
+			StreamProxy proxy = new StreamProxy(new Trickle(Encoding.ASCII.GetBytes("01234")));
+			Assert.Equal("01", Encoding.ASCII.GetString(proxy.Read(4)));
+			Assert.Equal("23", Encoding.ASCII.GetString(proxy.Read(4)));
+		}
+
 		[Fact]
 		public void PausedReadWaitsForResume()
 		{
@@ -63,6 +84,7 @@ namespace TelsaRio.Tests
 			StreamProxy aborted = new StreamProxy(new byte[] { 1 });
 			aborted.Abort();
 			Assert.True(aborted.Aborted);
+			Assert.True(aborted.WaitForComplete().Aborted);
 			Assert.Throws<AbortTransferException>(() => aborted.Read());
 
 			StreamProxy closed = new StreamProxy(new byte[] { 1 });
@@ -100,6 +122,16 @@ namespace TelsaRio.Tests
 			Assert.Equal(new byte[] { 42 }, reader.Read());
 			Assert.Equal(3, source.Calls);
 			Assert.Null(reader.Read());
+			Assert.NotNull(reader.GetProperties());
+			Assert.Equal(1, source.PropertyCalls);
+
+			StreamProxy owned = new StreamProxy(new byte[] { 7 });
+			Thread wrapper = new Thread(delegate() { new DataProxyReader(owned); });
+			wrapper.Start();
+			wrapper.Join();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal(new byte[] { 7 }, owned.Read());
 
 			FailingProxy broken = new FailingProxy(3, new IOException("dead"));
 			DataProxyReader brokenReader = new DataProxyReader(broken);
@@ -139,7 +171,14 @@ namespace TelsaRio.Tests
 			}
 
 			public byte[] Read() { return Read(DataProxyBase.DefaultChunkSize); }
-			public Hashtable GetProperties() { return null; }
+			public int PropertyCalls;
+
+			public Hashtable GetProperties()
+			{
+				if (++PropertyCalls > 1) throw _error;
+				return new Hashtable();
+			}
+
 			public void Seek(long position) { }
 			public void Close() { }
 			public bool NextStream() { return false; }

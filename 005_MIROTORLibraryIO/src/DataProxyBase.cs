@@ -503,6 +503,13 @@ namespace MIROTOR.Library.IO
 			{
 				result = new byte[size];
 				size = this.PerformRead(result);
+				// A stream may deliver fewer bytes than asked for; only those are returned.
+				if (size < result.Length)
+				{
+					byte[] read = new byte[size];
+					Array.Copy(result, read, size);
+					result = read;
+				}
 			}
 
 			try
@@ -642,7 +649,9 @@ namespace MIROTOR.Library.IO
 		/// </summary>
 		public DataProxyResult WaitForComplete()
 		{
-			bool result = this._complete.WaitOne();
+			// After Abort or Dispose the handle is gone and the transfer is over.
+			ManualResetEvent complete = this._complete;
+			bool result = complete == null || complete.WaitOne();
 
 			// WaitOne returns false only on timeout, so TimedOut is its negation. The
 			// parameterless wait cannot time out.
@@ -651,14 +660,16 @@ namespace MIROTOR.Library.IO
 
 		public DataProxyResult WaitForComplete(int millisecondsTimeout, bool exitContext)
 		{
-			bool result = this._complete.WaitOne(millisecondsTimeout, exitContext);
+			ManualResetEvent complete = this._complete;
+			bool result = complete == null || complete.WaitOne(millisecondsTimeout, exitContext);
 
 			return new DataProxyResult(!result, this.Aborted, this.LastError);
 		}
 
 		public DataProxyResult WaitForComplete(TimeSpan timeout, bool exitContext)
 		{
-			bool result = this._complete.WaitOne(timeout, exitContext);
+			ManualResetEvent complete = this._complete;
+			bool result = complete == null || complete.WaitOne(timeout, exitContext);
 
 			return new DataProxyResult(!result, this.Aborted, this.LastError);
 		}

@@ -81,11 +81,6 @@ namespace MIROTOR.Library.IO
 			_proxy = dataProxy;
 		}
 
-		~DataProxyReader()
-		{
-			Dispose();
-		}
-
 		#endregion
 		#region Public Properties
 		public int RetryCount
@@ -116,6 +111,7 @@ namespace MIROTOR.Library.IO
 					try
 					{
 						this._properties = this._proxy.GetProperties();
+						break;
 					}
 					catch (Exception)
 					{
@@ -143,6 +139,7 @@ namespace MIROTOR.Library.IO
 				try
 				{
 					this._proxy.Seek(position);
+					break;
 				}
 				catch (NotSupportedException)
 				{

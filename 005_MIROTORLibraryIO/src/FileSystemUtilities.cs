@@ -190,8 +190,8 @@ namespace MIROTOR.Library.IO
 				}
 			}
 			// Only the last character is dropped. This relies on the builder ending in the
-			// separator added above.
-			if (!endWithSeperator)
+			// separator added above; an empty builder has nothing to drop.
+			if (!endWithSeperator && path.Length > 0)
 			{
 				path.Remove(path.Length-1,1);
 			}

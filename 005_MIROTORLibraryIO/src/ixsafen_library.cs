@@ -396,7 +396,7 @@ namespace MIROTOR.Library.IO {
 			    byte[] ba = EncodeEntry(item);
 				if(PageSize == 0) {
 					// if the pagesize is 0, that means we need one item packed into one page
-					PageSize = Convert.ToInt16(System.Math.Ceiling((double)(ba.Length * 1000 / 1024)));
+					PageSize = Convert.ToInt16(System.Math.Ceiling(ba.Length / 1024.0));
 					if(m_pageSize <= 0) {
 						m_pageSize = 1;
 					}
