@@ -74,6 +74,7 @@ namespace MIROTOR.Library.Serialization
 
 		#region ISerializable Members
 
+		[SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.SerializationFormatter)]
 		public void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			new System.Security.Permissions.ReflectionPermission(ReflectionPermissionFlag.AllFlags).Assert();
