@@ -58,6 +58,8 @@ namespace TelsaRio.Tests
 		{
 			string file = Path.Combine(Temp.Folder(), "compact.queue");
 			PersistentQueue queue = new PersistentQueue(file, TypeCode.String);
+			// Only compacted when asked, as Log's queue is.
+			queue.PageSize = -1;
 			for (int i = 0; i < 50; i++)
 				queue.Enqueue(new string('x', 100) + i);
 			for (int i = 0; i < 45; i++)

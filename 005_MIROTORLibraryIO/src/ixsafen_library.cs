@@ -501,7 +501,8 @@ namespace MIROTOR.Library.IO {
 					return;
 				}
 				long offset = fh.firstItem - FileHeader.LENGTH;
-				MemoryStream ms = new MemoryStream(m_pageSize * 1024);
+				// a page size of -1 (no compaction on dequeue) gives no starting capacity
+			MemoryStream ms = new MemoryStream(System.Math.Max(0, m_pageSize * 1024));
 				BinaryWriter bw = new BinaryWriter(ms);
 				long position = fh.firstItem;
 				fh.firstItem = fh.firstItem - offset;
