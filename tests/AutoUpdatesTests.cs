@@ -65,7 +65,7 @@ namespace TelsaRio.Tests
 		[Fact]
 		public void VersionedFilesReplaceOnAnyVersionChangeOthersOnlyWhenNewer()
 		{
-			string server = Folder("app.config"), client = Folder("app.config", "lib.dll");
+			string server = Folder("app.config", "README"), client = Folder("app.config", "lib.dll");
 			File.Copy(Assembly, Path.Combine(server, "lib.dll"));
 			SetTime(server, "lib.dll", 60);
 			SetTime(client, "app.config", 30);
@@ -82,6 +82,7 @@ namespace TelsaRio.Tests
 			Assert.Throws<InvalidOperationException>(() => serverConfig.ReplaceFile(serverLib));
 			Assert.Throws<InvalidOperationException>(() => serverConfig.ReplaceFile(null));
 			Assert.Null(FileInformation.Create(server + S, "missing.dll", false));
+			Assert.False(FileInformation.Create(server + S, "README").IsVersionedFile);
 		}
 
 		[Fact]

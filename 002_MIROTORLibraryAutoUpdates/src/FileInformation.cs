@@ -103,7 +103,7 @@ namespace MIROTOR.Library.AutoUpdates
 		public string FileExtension {
 			get {
 				if (_fileExtension == null)
-					_fileExtension = RelativePath.Substring(RelativePath.LastIndexOf(".")).ToLower();
+					_fileExtension = Path.GetExtension(RelativePath).ToLower();
 				return _fileExtension;
 			}
 		}
@@ -203,7 +203,7 @@ namespace MIROTOR.Library.AutoUpdates
 			
 			if (retVal == 0) {
 				if (IsVersionedFile) {
-					retVal = String.Compare(Version, comparison.Version);
+					retVal = new System.Version(Version).CompareTo(new System.Version(comparison.Version));
 				} else {
 					retVal = LastModified.CompareTo(comparison.LastModified);
 				}

@@ -477,6 +477,7 @@ namespace MIROTOR.Library.AutoUpdates
 						} 
 						catch ( Exception ex )
 						{
+							_service = null;
 							_sessionId = null;
 							_lastError = ex;
 						}
@@ -718,6 +719,8 @@ namespace MIROTOR.Library.AutoUpdates
 												buffer = _service.DownloadFile(_sessionId, instruction.File, startIndex, chunkSize);
 											}
 
+											// the retries count for each chunk on its own
+											numRetries = 0;
 											success = buffer == null || buffer.Length < chunkSize;
 										} 
 										catch ( Exception ex )
