@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using MIROTOR.Library.Cryptography;
 using MIROTOR.TelsaRio;
 using Xunit;
 
@@ -30,6 +31,23 @@ namespace TelsaRio.Tests
 			Assert.NotEqual(guest.Token, SecurityContext.Guest.Token);
 			Assert.Equal("Guest", Hop(guest).UserName);
 			Assert.Throws<FormatException>(() => new SecurityContext("not a token").UserId);
+		}
+
+		[Fact]
+		public void NewSessionReplacesTheIdentityOfTheExpiredContext()
+		{
+			SecurityContext expired = SecurityContext.Guest;
+			Assert.Equal("Guest", expired.UserName);
+			string token;
+			SymmetricCrypter.Create(SymmetricCrypters.RC2, "YOUR_ENCRYPTION_KEY", "YOUR_ENCRYPTION_SALT").Encrypt("7|alice|0|en-US|1|12|Alice A|2|admin|sales$support|3|0|0|s-1|0", out token);
+
+			new SessionExpiredEventArgs(expired, null).NewSession(new SecurityContext(token));
+
+			Assert.Equal(7, expired.UserId);
+			Assert.Equal("alice", expired.UserName);
+			Assert.Equal("admin", expired.Authority);
+			Assert.Equal(new string[] { "sales", "support" }, expired.Roles);
+			Assert.Equal("s-1", expired.SessionId);
 		}
 
 		[Fact]
@@ -62,6 +80,10 @@ namespace TelsaRio.Tests
 				context.ClearExtendedProperties();
 				Assert.Null(context.GetExtendedProperty("list"));
 			}
+
+			using (CallContext bare = new CallContext(null))
+			using (CallContext fork = bare.Fork())
+				Assert.True(SecurityContext.IsGuest(fork.SecurityContext));
 		}
 
 		[Fact]
@@ -98,6 +120,8 @@ namespace TelsaRio.Tests
 			Assert.Equal(context.TrackingId, copy.TrackingId);
 			Assert.Equal(context.Depth, copy.Depth);
 			Assert.Same(context.SecurityContext, copy.SecurityContext);
+			copy.Dispose();
+			Assert.Same(context.SecurityContext, Hop(context).SecurityContext);
 
 			context.Dispose();
 			CallContext afterDispose = Hop(context);

@@ -97,11 +97,15 @@ namespace TelsaRio.Tests
 		public void SerializableExceptionRoundTripsItsFields()
 		{
 			MemoryStream stream = new MemoryStream();
-			new BinaryFormatter().Serialize(stream, new OrderRejected("A-17", 3));
+			OrderRejected original = new OrderRejected("A-17", 3);
+			original.Source = "orders";
+			new BinaryFormatter().Serialize(stream, original);
 			stream.Position = 0;
 			OrderRejected copy = (OrderRejected) new BinaryFormatter().Deserialize(stream);
 			Assert.Equal("A-17", copy.OrderId);
 			Assert.Equal(3, copy.AttemptCount);
+			Assert.Equal("orders", copy.Source);
+			Assert.Equal(original.Message, copy.Message);
 		}
 	}
 }

@@ -86,6 +86,7 @@ namespace MIROTOR.TelsaRio
 			{
 				originationContexts.Add(instanceId, originInfo);
 			}
+			registered = true;
 		}
 
 		/// <summary>
@@ -105,9 +106,8 @@ namespace MIROTOR.TelsaRio
 				depth = 0;							// This is a forked context, so it is in the root of a new call chain.
 				originatingMachineName = Process.MachineName;
 				originatingProcessName = Process.ApplicationName;
-				// The source's security context is used directly, so a source whose field is still
-				// null will fail here.
-				securityContext = context.securityContext.Fork();
+				// The source's property falls back to Guest when its field is still null.
+				securityContext = context.SecurityContext.Fork();
 				// Try to clone all the additional context information.
 				if (context.extendedProperties != null)
 				{
@@ -135,6 +135,7 @@ namespace MIROTOR.TelsaRio
 			{
 				originationContexts.Add(instanceId, originInfo);
 			}
+			registered = true;
 		}
 
 		/// <summary>
@@ -386,10 +387,14 @@ namespace MIROTOR.TelsaRio
 		/// <param name="value"></param>
 		public void SetExtendedProperty(string key, object value)
 		{
-			if (extendedProperties == null)
-				extendedProperties = new Hashtable(CaseInsensitiveHashCodeProvider.Default, CaseInsensitiveComparer.Default);
+			// Fork copies the table under the same lock.
+			lock (this)
+			{
+				if (extendedProperties == null)
+					extendedProperties = new Hashtable(CaseInsensitiveHashCodeProvider.Default, CaseInsensitiveComparer.Default);
 
-			extendedProperties[key] = value;
+				extendedProperties[key] = value;
+			}
 		}
 
 
@@ -398,7 +403,10 @@ namespace MIROTOR.TelsaRio
 		/// </summary>
 		public void ClearExtendedProperties()
 		{
-			extendedProperties = null;
+			lock (this)
+			{
+				extendedProperties = null;
+			}
 		}
 
 		#region ... Serialization support ...
@@ -491,7 +499,9 @@ namespace MIROTOR.TelsaRio
 
 				lock (typeof(CallContext))
 				{
-					if (instanceId != null && originationContexts.Contains(instanceId))
+					// A copy made by deserialization shares the id but not the entry, which stays
+					// with the context that registered it.
+					if (registered && instanceId != null && originationContexts.Contains(instanceId))
 					{
 						itop = true;
 						OriginationInfo originInfo = originationContexts[instanceId] as OriginationInfo;
@@ -535,6 +545,11 @@ namespace MIROTOR.TelsaRio
 		protected SecurityContext securityContext = null;
 
 		protected Hashtable extendedProperties = null;
+
+		/// <summary>
+		/// Set by the constructors that add this context to originationContexts.
+		/// </summary>
+		private bool registered = false;
 
 		private static EventHandler onBeginCall = null;
 		private static EventHandler onCompleteCall = null;

@@ -135,8 +135,9 @@ namespace MIROTOR.TelsaRio
 					{
 						handlers[i].DynamicInvoke(args);
 					}
-					catch ( Exception )
+					catch ( Exception ex )
 					{
+						System.Diagnostics.Trace.WriteLine(ex.ToString());
 					}
 			}
 		}
@@ -333,6 +334,15 @@ namespace MIROTOR.TelsaRio
 			lock ( this )
 			{
 				encryptedData = tokenString;
+				// The cached fields belong to the old token and are read again from the new one.
+				userId = -99;
+				userName = null;
+				utcOffset = -99;
+				culture = null;
+				contactId = -99;
+				fullName = null;
+				authority = null;
+				roleList = null;
 			}
 		}
 		/// <summary>

@@ -21,7 +21,7 @@ namespace MIROTOR.TelsaRio
 		/// <summary>
 		/// Serializable constructor
 		/// </summary>
-		protected SerializableExceptionBase(SerializationInfo info, StreamingContext context) 
+		protected SerializableExceptionBase(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 			new ReflectionPermission(ReflectionPermissionFlag.AllFlags).Assert();
 			Type thisType = GetType();
@@ -38,6 +38,7 @@ namespace MIROTOR.TelsaRio
 		/// </summary>
 		void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
 		{
+			base.GetObjectData(info, context);
 			new ReflectionPermission(ReflectionPermissionFlag.AllFlags).Assert();
 			Type thisType = GetType();
 			FieldInfo[] fiList = thisType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

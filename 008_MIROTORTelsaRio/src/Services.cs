@@ -664,7 +664,7 @@ namespace MIROTOR.TelsaRio
 			}
 
 			private static readonly System.Text.RegularExpressions.Regex _parser 
-				= new System.Text.RegularExpressions.Regex(@"\[(\w*)=([^\[&^\]]*)\]");
+				= new System.Text.RegularExpressions.Regex(@"\[(\w*)=([^\[\]]*)\]");
 
 			/// <summary>
 			/// Fetch and interpret various attributes of this node
