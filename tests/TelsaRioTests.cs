@@ -222,6 +222,22 @@ namespace TelsaRio.Tests
 		}
 
 		[Fact]
+		public void CmdSwitchWithoutACommandStillOpensTheMainWindow()
+		{
+			using (System.Diagnostics.Process program = Start(Install(""), "-cmd"))
+			{
+				try
+				{
+					Assert.True(Installer.WaitForWindow("TelsaRio"), Installer.Windows());
+				}
+				finally
+				{
+					Stop(program);
+				}
+			}
+		}
+
+		[Fact]
 		public void UninstallKeepsOnlyTheProgramAndTheUpdater()
 		{
 			string client = Install("");

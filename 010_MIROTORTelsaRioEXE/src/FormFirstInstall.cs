@@ -384,14 +384,14 @@ namespace MIROTOR.TelsaRio.EXE {
 		}
 		private void btnPasteURL_Click(object sender, System.EventArgs e) {
 			IDataObject data	= Clipboard.GetDataObject();
-			string text			= data.GetData(DataFormats.Text) as string;
+			string text			= data == null ? null : data.GetData(DataFormats.Text) as string;
 			if (text != null)
 				textURL.Text = text;
 		}
 
 		private void btnPasteToken_Click(object sender, System.EventArgs e) {
 			IDataObject data	= Clipboard.GetDataObject();
-			string text			= data.GetData(DataFormats.Text) as string;
+			string text			= data == null ? null : data.GetData(DataFormats.Text) as string;
 			if (text != null)
 				textToken.Text = text;
 		}

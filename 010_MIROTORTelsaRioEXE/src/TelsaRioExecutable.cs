@@ -122,7 +122,7 @@ namespace MIROTOR.TelsaRio.EXE
 								{
 									// Everything after cmd up to the next switch is collected as
 									// that command's arguments.
-									addCmd = Args[++i];
+									addCmd = i + 1 < Args.Length ? Args[++i] : null;
 									ArrayList lstCmdArgs = new ArrayList();
 									while (i+1 < Args.Length)
 									{
@@ -181,7 +181,7 @@ namespace MIROTOR.TelsaRio.EXE
 				bool bSingleInstance = false;
 				// The 1 ms wait is almost a plain try-acquire. The second argument leaves any
 				// synchronization context before waiting.
-				if (ExeMutex.WaitOne(1, true))
+				if (WaitOne(ExeMutex))
 				{
 					// We are the first running instance.
 					bSingleInstance = true;
@@ -273,7 +273,7 @@ namespace MIROTOR.TelsaRio.EXE
 							// A second try after the other copies were closed or killed. If that
 							// owner is gone, the mutex is now free, or abandoned, and can be
 							// taken.
-							if (ExeMutex.WaitOne(1, true))
+							if (WaitOne(ExeMutex))
 							{
 								// We are the first running instance.
 								bSingleInstance = true;
@@ -599,6 +599,8 @@ namespace MIROTOR.TelsaRio.EXE
 						Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
 					Application.Run(mrs);
 				}
+				// The mutex marks this instance for as long as it runs.
+				GC.KeepAlive(ExeMutex);
 			}
 			catch (Exception exception) 
 			{
@@ -652,6 +654,22 @@ namespace MIROTOR.TelsaRio.EXE
 			}
 		}
 
+		/// <summary>
+		/// Takes the mutex if it is free. One left behind by an instance that ended without
+		/// releasing it is abandoned, and is then taken all the same.
+		/// </summary>
+		private static bool WaitOne(Mutex mutex)
+		{
+			try
+			{
+				return mutex.WaitOne(1, true);
+			}
+			catch (AbandonedMutexException)
+			{
+				return true;
+			}
+		}
+
 		private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
 			try
@@ -675,7 +693,7 @@ namespace MIROTOR.TelsaRio.EXE
 			{
 				upd.RunAsAdmin = runAsAdmin;
 				bool bConnected = false;
-				int pingMSec = 100;
+				int pingMSec = 0;
 				try
 				{
 					// The update screen is created and cleared under this lock.
@@ -716,7 +734,7 @@ namespace MIROTOR.TelsaRio.EXE
 						DateTime p1 = DateTime.Now;
 						upd.Ping(ping);
 						DateTime p2 = DateTime.Now;
-						pingMSec = Convert.ToInt32(p2.Subtract(p1).TotalMilliseconds);
+						pingMSec += Convert.ToInt32(p2.Subtract(p1).TotalMilliseconds);
 					}
 					pingMSec /= 3;
 					Trace.WriteLine("Auto Update average ping time was " + pingMSec + "ms for 16 KB");
