@@ -44,6 +44,19 @@ namespace TelsaRio.Tests
 			Assert.Null(token);
 		}
 
+		[Fact]
+		public void PasteButtonsLeaveTheFieldsAsTheyWereWhenTheClipboardIsEmpty()
+		{
+			using (FormFirstInstall form = new FormFirstInstall())
+			{
+				form.URL = "gtcp://host:8737/AutoUpdate.rem";
+				foreach (string button in new string[] { "btnPasteURL_Click", "btnPasteToken_Click" })
+					typeof(FormFirstInstall).GetMethod(button, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+				Assert.Equal("gtcp://host:8737/AutoUpdate.rem", form.URL);
+				Assert.Equal("", form.Token);
+			}
+		}
+
 		[StructLayout(LayoutKind.Sequential)]
 		private struct CopyDataStruct
 		{
