@@ -502,7 +502,7 @@ namespace MIROTOR.Library.IO {
 				}
 				long offset = fh.firstItem - FileHeader.LENGTH;
 				// a page size of -1 (no compaction on dequeue) gives no starting capacity
-			MemoryStream ms = new MemoryStream(System.Math.Max(0, m_pageSize * 1024));
+				MemoryStream ms = new MemoryStream(System.Math.Max(0, m_pageSize * 1024));
 				BinaryWriter bw = new BinaryWriter(ms);
 				long position = fh.firstItem;
 				fh.firstItem = fh.firstItem - offset;
