@@ -1,6 +1,6 @@
 /*
  * Stand-in for Kernel32.dll under Mono: the two functions that Win32Timer
- * (004_MIROTORLibraryDiagnostics) calls, on the system's monotonic clock.
+ * (MIROTOR.Library.Diagnostics) calls, on the system's monotonic clock.
  * The counter is in nanoseconds, so the frequency is 10^9 per second.
  */
 #include <stdint.h>
