@@ -2,6 +2,8 @@ using System;
 
 namespace MIROTOR.Library.IO
 {
+	public delegate void ProgressEventHandler(object sender, ProgressEventArgs e);
+
 	/// <summary>
 	/// This carries the stream position and length at the time Read was called.
 	/// </summary>

@@ -2,6 +2,8 @@ using System;
 
 namespace MIROTOR.Library.IO
 {
+	public delegate void ResultEventHandler(object sender, ResultEventArgs e);
+
 	/// <summary>
 	/// This carries the object passed to DataProxyBase.ReturnObject to Result subscribers.
 	/// </summary>
