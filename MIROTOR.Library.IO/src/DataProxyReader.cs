@@ -37,7 +37,7 @@ namespace MIROTOR.Library.IO
 
 				lock (typeof(DataProxyReader))
 				{
-					result = _defaulReadDelay;
+					result = _defaultReadDelay;
 				}
 
 				return result;
@@ -47,7 +47,7 @@ namespace MIROTOR.Library.IO
 			{
 				lock (typeof(DataProxyReader))
 				{
-					_defaulReadDelay = value;
+					_defaultReadDelay = value;
 				}
 			}
 		}
@@ -56,7 +56,7 @@ namespace MIROTOR.Library.IO
 		/// This default applies only to readers created later, because each reader copies it into
 		/// _readDelay in its field initializer.
 		/// </summary>
-		private static int _defaulReadDelay = 40;
+		private static int _defaultReadDelay = 40;
 		#endregion
 
 		#region Private Members

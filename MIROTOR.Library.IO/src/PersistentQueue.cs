@@ -20,10 +20,10 @@ namespace MIROTOR.Library.IO {
 	    private struct FileHeader {
 		    public static FileHeader Empty {
 			    get {
-				    FileHeader fg;
-				    fg.firstItem = 0;
-				    fg.lastItem = 0;
-				    return fg;
+				    FileHeader fh;
+				    fh.firstItem = 0;
+				    fh.lastItem = 0;
+				    return fh;
 			    }
 		    }
 		    public const int LENGTH = 32;
@@ -33,10 +33,10 @@ namespace MIROTOR.Library.IO {
 	    private struct BlockHeader {
 		    public static BlockHeader Empty {
 			    get {
-				    BlockHeader fg;
-				    fg.nextitem = 0;
-				    fg.size = 0;
-				    return fg;
+				    BlockHeader bh;
+				    bh.nextitem = 0;
+				    bh.size = 0;
+				    return bh;
 			    }
 		    }
 		    public long nextitem;

@@ -35,9 +35,9 @@ namespace MIROTOR.Library.Serialization
 
 			try 
 			{
-				FieldSerializationEventArgs fileser = new FieldSerializationEventArgs(info, context);
+				FieldSerializationEventArgs fieldArgs = new FieldSerializationEventArgs(info, context);
 
-				OnBeginRestore(fileser);
+				OnBeginRestore(fieldArgs);
 
 				// Walks up the hierarchy because DeclaredOnly returns each type's own fields,
 				// including private base fields.
@@ -60,9 +60,9 @@ namespace MIROTOR.Library.Serialization
 							continue;
 
 						// Value starts null on restore; OnRestoreField fills the field itself.
-						fileser.SetNextField(member, null);
+						fieldArgs.SetNextField(member, null);
 
-						OnRestoreField(fileser);
+						OnRestoreField(fieldArgs);
 					}
 				}
 			}
@@ -84,9 +84,9 @@ namespace MIROTOR.Library.Serialization
 				// add the version of this class...
 				info.AddValue("__VERSION", SerializationVersion);
 
-				FieldSerializationEventArgs fileser = new FieldSerializationEventArgs(info, context);
+				FieldSerializationEventArgs fieldArgs = new FieldSerializationEventArgs(info, context);
 
-				OnBeginSerialize(fileser);
+				OnBeginSerialize(fieldArgs);
 
 				for (Type type = this.GetType(); type != null; type = type.BaseType)
 				{
@@ -106,9 +106,9 @@ namespace MIROTOR.Library.Serialization
 
 						object memberval = member.GetValue(this);
 
-						fileser.SetNextField(member, memberval);
+						fieldArgs.SetNextField(member, memberval);
 
-						OnSerializeField(fileser);
+						OnSerializeField(fieldArgs);
 					}
 				}
 			}

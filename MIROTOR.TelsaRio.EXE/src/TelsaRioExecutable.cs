@@ -59,7 +59,7 @@ namespace MIROTOR.TelsaRio.EXE
 		static void Main(string[] Args)
 		{
 			string installCmd = null;
-			string installErrorLogPath = null;
+			string installBatchFile = null;
 			string addCmd = null;
 			string[] addCmdArgs = null;
 			bool isFirstRun = false;
@@ -382,16 +382,16 @@ namespace MIROTOR.TelsaRio.EXE
 					// URLs are compared case-insensitively, so the same server written in
 					// different letter case is added only once. The list keeps the order in which
 					// URLs were first seen.
-					Hashtable fnvUrls = new Hashtable(CaseInsensitiveHashCodeProvider.Default, CaseInsensitiveComparer.Default);
+					Hashtable knownUrls = new Hashtable(CaseInsensitiveHashCodeProvider.Default, CaseInsensitiveComparer.Default);
 					// Get the authentication token
 					authToken = ConfigurationSettings.AppSettings["AutoUpdateToken"];
 
 					//Use old configuration if present.
 					string autoUpdateUrl = ConfigurationSettings.AppSettings["AutoUpdateURL"];
-					if (autoUpdateUrl != null && autoUpdateUrl.Length > 0 && !fnvUrls.Contains(autoUpdateUrl))
+					if (autoUpdateUrl != null && autoUpdateUrl.Length > 0 && !knownUrls.Contains(autoUpdateUrl))
 					{
 						lstUrls.Add(autoUpdateUrl);
-						fnvUrls.Add(autoUpdateUrl, autoUpdateUrl);
+						knownUrls.Add(autoUpdateUrl, autoUpdateUrl);
 					}
 
 					// Use new configuration options if present.
@@ -410,10 +410,10 @@ namespace MIROTOR.TelsaRio.EXE
 						if (elemProto != null && elemAddress != null && elemPort != null && elemVDir != null)
 						{
 							autoUpdateUrl = string.Format("{0}://{1}:{2}/{3}", elemProto, elemAddress, elemPort, elemVDir );
-							if (autoUpdateUrl != null && autoUpdateUrl.Length > 0 && !fnvUrls.Contains(autoUpdateUrl))
+							if (autoUpdateUrl != null && autoUpdateUrl.Length > 0 && !knownUrls.Contains(autoUpdateUrl))
 							{
 								lstUrls.Add(autoUpdateUrl);
-								fnvUrls.Add(autoUpdateUrl, autoUpdateUrl);
+								knownUrls.Add(autoUpdateUrl, autoUpdateUrl);
 							}
 						}
 					}
@@ -538,10 +538,10 @@ namespace MIROTOR.TelsaRio.EXE
 						{
 							case AutoUpdateResult.RequiresExit:
 								// The installer is started in the finally block after this return.
-								// The log path is quoted because BaseDirectory may contain spaces;
+								// The batch file path is quoted because BaseDirectory may contain spaces;
 								// the installer's path is the file name and is given as it is.
 								installCmd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateInstaller.exe");
-								installErrorLogPath = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "~AutoUpdateInstaller.bat"));
+								installBatchFile = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "~AutoUpdateInstaller.bat"));
 								return;
 							case AutoUpdateResult.Failed:
 								// On a first install an update error is fatal. On later starts the
@@ -624,7 +624,7 @@ namespace MIROTOR.TelsaRio.EXE
 					// Run Installer, which will run AutoUpdate.
 					try
 					{
-						ProcessStartInfo info = new ProcessStartInfo(installCmd, installErrorLogPath);
+						ProcessStartInfo info = new ProcessStartInfo(installCmd, installBatchFile);
 						info.UseShellExecute = true;
 						info.CreateNoWindow = false;
 						info.WindowStyle = ProcessWindowStyle.Minimized;

@@ -495,7 +495,7 @@ namespace MIROTOR.TelsaRio
 				GC.SuppressFinalize(this);
 				// Only the first Dispose of a registered context finds its entry, so CompleteCall
 				// is raised at most once per context even if the finalizer also runs.
-				bool itop = false;
+				bool removed = false;
 
 				lock (typeof(CallContext))
 				{
@@ -503,7 +503,7 @@ namespace MIROTOR.TelsaRio
 					// with the context that registered it.
 					if (registered && instanceId != null && originationContexts.Contains(instanceId))
 					{
-						itop = true;
+						removed = true;
 						OriginationInfo originInfo = originationContexts[instanceId] as OriginationInfo;
 						if (originInfo != null)
 						{
@@ -516,7 +516,7 @@ namespace MIROTOR.TelsaRio
 
 				// Raised outside the type lock so handlers can subscribe, unsubscribe or create
 				// contexts without deadlocking.
-				if (itop)
+				if (removed)
 					OnCompleteCall(EventArgs.Empty);
 			}
 			catch

@@ -37,7 +37,7 @@ namespace MIROTOR.TelsaRio
 		/// Keys are the type's full name, with "::" and a thread hash code appended for
 		/// thread-scoped entries; values are the substitute objects returned by RequestInterface.
 		/// </summary>
-		private static System.Collections.Hashtable _reenrantInterfaceProviders = new System.Collections.Hashtable();
+		private static System.Collections.Hashtable _reentrantInterfaceProviders = new System.Collections.Hashtable();
 		private static readonly object _reentrantLock = new object( );
 
 		#endregion
@@ -99,7 +99,7 @@ namespace MIROTOR.TelsaRio
 
 						// The protocol and port fall back to the channel defaults, which may be
 						// null; a null port makes Directory build its URL without a port.
-						string shost	= XmlDocumentUtilities.GetAttribute(node, "protocol",	defaultProtocol);
+						string sprotocol	= XmlDocumentUtilities.GetAttribute(node, "protocol",	defaultProtocol);
 						string sip		= XmlDocumentUtilities.GetAttribute(node, "address",	(string) null);
 						string sport	= XmlDocumentUtilities.GetAttribute(node, "port",		defaultPort);
 						string sdir		= XmlDocumentUtilities.GetAttribute(node, "directory",	(string) null);
@@ -112,7 +112,7 @@ namespace MIROTOR.TelsaRio
 						// Hosts are kept in config order, and FindExpandedListing queries them in
 						// that order, so the first host with an answer wins.
 						_hostEntries.Add( 
-							new Directory(shost, sip, sport, sdir) );
+							new Directory(sprotocol, sip, sport, sdir) );
 					}
 				}
 				else
@@ -184,7 +184,7 @@ namespace MIROTOR.TelsaRio
 		{
 			lock( _reentrantLock )
 			{
-				_reenrantInterfaceProviders[ GetReentrantInterfaceProviderKey(thread, type) ] = provider;
+				_reentrantInterfaceProviders[ GetReentrantInterfaceProviderKey(thread, type) ] = provider;
 			}
 		}
 
@@ -197,7 +197,7 @@ namespace MIROTOR.TelsaRio
 		{
 			lock( _reentrantLock )
 			{
-				_reenrantInterfaceProviders.Remove( GetReentrantInterfaceProviderKey(thread, type) );
+				_reentrantInterfaceProviders.Remove( GetReentrantInterfaceProviderKey(thread, type) );
 			}
 		}
 
@@ -252,7 +252,7 @@ namespace MIROTOR.TelsaRio
 			lock( _reentrantLock )
 			{
 				strKey = GetReentrantInterfaceProviderKey( Thread.CurrentThread, type );
-				objResult = _reenrantInterfaceProviders[strKey];
+				objResult = _reentrantInterfaceProviders[strKey];
 			}
 
 			if( objResult != null )
@@ -268,7 +268,7 @@ namespace MIROTOR.TelsaRio
 			lock( _reentrantLock )
 			{
 				strKey = GetReentrantInterfaceProviderKey(null, type);
-				objResult = _reenrantInterfaceProviders[strKey];
+				objResult = _reentrantInterfaceProviders[strKey];
 			}
 			
 			if( objResult != null )
