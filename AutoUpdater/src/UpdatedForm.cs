@@ -260,7 +260,7 @@ namespace AutoUpdater
 								case "start":
 									string program = lines[i].Substring(6).Trim('"');
 									Message("Starting Process {0}", program);
-									Process process = Process.Start(program);
+									Process.Start(program);
 									break;
 								default:
 									// Run the program and wait for it to finish

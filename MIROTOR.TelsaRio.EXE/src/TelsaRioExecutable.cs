@@ -66,7 +66,6 @@ namespace MIROTOR.TelsaRio.EXE
 			bool runFullInstall = false;
 			string authToken = null;
 			string[] autoUpdateUrls = null;
-			bool gcDebug = false;
 			bool adminForce = false;
 			bool cmdKillOtherProcesses = false;
 			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
@@ -77,9 +76,8 @@ namespace MIROTOR.TelsaRio.EXE
 					string arg = Args[i];
 					if(arg != null && arg.Length > 0)
 					{
-						// 45 and 47 are the '-' and '/' characters, so -install and /install are
-						// handled the same way.
-						if(arg[0] == 45 || arg[0] == 47)
+						// -install and /install are handled the same way.
+						if(arg[0] == '-' || arg[0] == '/')
 						{
 							switch(arg.Substring(1).Trim().ToLower())
 							{
@@ -130,7 +128,7 @@ namespace MIROTOR.TelsaRio.EXE
 										// A value starting with '-' or '/' ends the command's
 										// argument list. That value is then handled as a switch on
 										// the next pass of the loop.
-										if (cmdArg != null && cmdArg.Length > 0 && (cmdArg[0] == 45 || cmdArg[0] == 47))
+										if (cmdArg != null && cmdArg.Length > 0 && (cmdArg[0] == '-' || cmdArg[0] == '/'))
 										{
 											break;
 										}
@@ -373,7 +371,7 @@ namespace MIROTOR.TelsaRio.EXE
 				GenuineGlobalEventProvider.GenuineChannelsGlobalEvent +=new GenuineChannelsGlobalEventHandler(GenuineGlobalEventProvider_GenuineChannelsGlobalEvent);
 				RemotingConfiguration.ApplicationName = "TelsaRio";
 				string configXmlFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-				bool configExists = (File.Exists(configXmlFile));
+				bool configExists = File.Exists(configXmlFile);
 				if (configExists)
 				{
 					RemotingConfiguration.Configure(configXmlFile);
@@ -452,7 +450,7 @@ namespace MIROTOR.TelsaRio.EXE
 					if( isFirstRun )
 					{
 						FileInfo fiTempConfig = new FileInfo(Path.Combine(Path.GetTempPath(), "TelsaRio_temp.config"));
-						bool bSuccessfulConfig = (false);
+						bool bSuccessfulConfig = false;
 						string newConfigFile = null;
 						while(!bSuccessfulConfig)
 						{
@@ -540,8 +538,8 @@ namespace MIROTOR.TelsaRio.EXE
 								// The installer is started in the finally block after this return.
 								// The batch file path is quoted because BaseDirectory may contain spaces;
 								// the installer's path is the file name and is given as it is.
-								installCmd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateInstaller.exe");
-								installBatchFile = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "~AutoUpdateInstaller.bat"));
+								installCmd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MIROTOR.Library.AutoUpdates.UpdateClient.INSTALLER_FILE_NAME);
+								installBatchFile = string.Format("\"{0}\"",Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MIROTOR.Library.AutoUpdates.UpdateClient.BATCH_FILE_NAME));
 								return;
 							case AutoUpdateResult.Failed:
 								// On a first install an update error is fatal. On later starts the

@@ -38,7 +38,7 @@ namespace MIROTOR.TelsaRio
 			get
 			{
 				if (this.GetType() == contextType || this.GetType().IsSubclassOf(contextType))
-					return (Context)this;
+					return this;
 				else
 					return null;
 			}

@@ -81,7 +81,7 @@ namespace MIROTOR.TelsaRio
 					// Lazily read from the applicationName app setting when Initialize gave no
 					// name; a null setting is read again on the next access.
 					if (appName == null)
-						appName = (string) ConfigurationSettings.AppSettings["applicationName"];
+						appName = ConfigurationSettings.AppSettings["applicationName"];
 
 					return appName;
 				}

@@ -76,8 +76,8 @@ namespace MIROTOR.TelsaRio
 					SelectSingleNode("system.runtime.remoting/application/channels/channel") as System.Xml.XmlElement;
 				if( chanConfig != null )
 				{
-					defaultPort		= XmlDocumentUtilities.GetAttribute(chanConfig, "port", (string) null);
-					defaultProtocol = XmlDocumentUtilities.GetAttribute(chanConfig, "ref", (string) null);
+					defaultPort		= XmlDocumentUtilities.GetAttribute(chanConfig, "port", null);
+					defaultProtocol = XmlDocumentUtilities.GetAttribute(chanConfig, "ref", null);
 				}
 				else
 				{
@@ -100,9 +100,9 @@ namespace MIROTOR.TelsaRio
 						// The protocol and port fall back to the channel defaults, which may be
 						// null; a null port makes Directory build its URL without a port.
 						string sprotocol	= XmlDocumentUtilities.GetAttribute(node, "protocol",	defaultProtocol);
-						string sip		= XmlDocumentUtilities.GetAttribute(node, "address",	(string) null);
+						string sip		= XmlDocumentUtilities.GetAttribute(node, "address",	null);
 						string sport	= XmlDocumentUtilities.GetAttribute(node, "port",		defaultPort);
-						string sdir		= XmlDocumentUtilities.GetAttribute(node, "directory",	(string) null);
+						string sdir		= XmlDocumentUtilities.GetAttribute(node, "directory",	null);
 
 						//-- It is absolutely required to have a valid address here; otherwise
 						//-- we wouldn't know how to contact any other host

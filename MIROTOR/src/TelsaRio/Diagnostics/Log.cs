@@ -174,7 +174,7 @@ public class Log
         else
             logEntryType = LogEntryType.SystemException;
 
-        try { Write(context, logEntryType, exception); ; }
+        try { Write(context, logEntryType, exception); }
         catch (Exception ex) { Trace.WriteLine("failed Write to log (4) " + ex.Message); }
     }
 
@@ -531,7 +531,7 @@ public class Log
 			_loggingThreadRunning = false;
 
             if (ctxt != null)
-                ((Context)ctxt).Dispose();
+                ctxt.Dispose();
 		}
 	}
 }
